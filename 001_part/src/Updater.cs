@@ -97,8 +97,8 @@ internal static class Updater
 
     public static bool MoveEndpoint(Config cfg)
     {
-        // Convenience overload that passes the fixed new base address to the overload below.
-        return MoveEndpoint(cfg, "https://updates.example");
+        // Convenience overload that passes the default base address to the overload below.
+        return MoveEndpoint(cfg, Config.DefaultEndpoint);
     }
 
     /// <summary>
@@ -109,7 +109,7 @@ internal static class Updater
     {
         try
         {
-            const string OldBase = "https://old-updates.example";
+            const string OldBase = Config.OldEndpoint;
             // Trailing slashes and letter case are ignored, so an old address saved with a
             // trailing slash still matches; any other endpoint leaves the config untouched.
             if (!string.Equals(cfg.Endpoint.TrimEnd('/'), OldBase, StringComparison.OrdinalIgnoreCase))
@@ -287,7 +287,7 @@ internal static class Updater
     {
         // Scheme and host must match together, so the allowed host over plain http is rejected.
         if (u.Scheme == Uri.UriSchemeHttps
-            && string.Equals(u.Host, "updates.example", StringComparison.OrdinalIgnoreCase))
+            && string.Equals(u.Host, new Uri(Config.DefaultEndpoint).Host, StringComparison.OrdinalIgnoreCase))
             return true;
         if (u.Scheme == Uri.UriSchemeHttp && u.Host == "127.0.0.1") return true;
         return false;
