@@ -21,8 +21,8 @@ internal class Toast : Form
         BackColor = Color.White;
         Font = new Font("Yu Gothic UI", 10.5f);
         var bar = new Panel { Dock = DockStyle.Left, Width = 6, BackColor = ok ? Color.FromArgb(21, 128, 61) : Color.FromArgb(185, 28, 28) };
-        var text = new Label { AutoSize = true, MaximumSize = new Size(300, 0), Location = new Point(22, 16) };
-        text.Text = message;
+        Size size = TextRenderer.MeasureText(message, Font, new Size(300, 0), TextFormatFlags.WordBreak);
+        var text = new Label { Text = message, Size = new Size(300, size.Height), Location = new Point(22, 16) };
         Controls.Add(text);
         Controls.Add(bar);
         int height = text.Bottom + 16;
