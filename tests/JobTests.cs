@@ -7,7 +7,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
@@ -66,9 +65,7 @@ public class JobTests : IDisposable
     // The browser's part of the login: the page for the form's challenge, and the code it shows.
     private string PageCode(SetupForm form)
     {
-        string verifier = Get<string>(form, "verifier"), challenge;
-        using (var sha = SHA256.Create())
-            challenge = Convert.ToBase64String(sha.ComputeHash(Encoding.ASCII.GetBytes(verifier))).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        string challenge = ShareStub.Challenge(Get<string>(form, "verifier"));
         string page = new WebClient { Encoding = Encoding.UTF8 }.DownloadString(endpoint + "/auth/app?challenge=" + challenge);
         return Regex.Match(page, "<h1 id=\"code\">([A-Za-z0-9]+)</h1>").Groups[1].Value;
     }

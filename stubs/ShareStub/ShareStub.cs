@@ -127,7 +127,7 @@ internal class ShareStub
     }
 
     // base64url(SHA-256(verifier)), no padding
-    private static string Challenge(string verifier)
+    internal static string Challenge(string verifier)
     {
         using (var sha = SHA256.Create())
             return Convert.ToBase64String(sha.ComputeHash(Encoding.ASCII.GetBytes(verifier))).TrimEnd('=').Replace('+', '-').Replace('/', '_');
