@@ -156,7 +156,7 @@ public class JobTests : IDisposable
     [Fact]
     public void SettingsSaveTheOptionsAndCancelKeepsThem()
     {
-        new Config { Endpoint = endpoint, Key = "snp_abc" }.Save();
+        new Config { Endpoint = endpoint, Key = "snp_abc", OwnerMark = "om_1" }.Save();
         using (var form = new SettingsForm(Config.Load()))
         {
             form.Show();
@@ -167,6 +167,7 @@ public class JobTests : IDisposable
         Config cfg = Config.Load();
         Assert.False(cfg.OpenBrowser || cfg.SaveLocal);
         Assert.Equal("snp_abc", cfg.Key);
+        Assert.Equal("om_1", cfg.OwnerMark);
         Assert.Equal(endpoint, cfg.Endpoint);
         using (var form = new SettingsForm(cfg))
         {

@@ -62,6 +62,7 @@ internal class Config
         sb.Append("{\n");
         sb.Append("  \"endpoint\": \"" + Endpoint + "\",\n");
         sb.Append("  \"key\": \"" + Key + "\"");
+        if (OwnerMark != null) sb.Append(",\n  \"owner_mark\": \"" + OwnerMark + "\"");
         if (!OpenBrowser) sb.Append(",\n  \"open_browser\": false");
         if (!SaveLocal) sb.Append(",\n  \"save_local\": false");
         sb.Append("\n}\n");

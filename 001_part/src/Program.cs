@@ -237,7 +237,7 @@ internal static class Program
             // blank.
             Log.Append(when, savedFile, "", "失敗: " + why);
             SetClipboardImage(png); // ネットにつながらなくても、コピーだけは済ませる
-            Toast.Show("アップロードできませんでした\n" + why + "\n画像は手元とクリップボードに残っています", false, 7000);
+            Toast.Show("アップロードできませんでした\n" + why + "\n画像は" + (cfg.SaveLocal ? "手元と" : "") + "クリップボードに残っています", false, 7000);
             var er = ex.Response as HttpWebResponse;
             // A 401 means the key was refused, so setup opens to get a new key. This run still
             // returns null and doesn't retry.
@@ -251,7 +251,7 @@ internal static class Program
         {
             Log.Append(when, savedFile, "", "失敗: " + ex.Message);
             SetClipboardImage(png);
-            Toast.Show("アップロード失敗\n画像は手元とクリップボードに残っています", false, 6000);
+            Toast.Show("アップロード失敗\n画像は" + (cfg.SaveLocal ? "手元と" : "") + "クリップボードに残っています", false, 6000);
             return null;
         }
         bool copied = false;
