@@ -88,20 +88,20 @@ internal static class Program
             if (lm.Success) OpenBrowserEditor(cfg, cfg.Endpoint.TrimEnd('/') + "/" + lm.Groups[1].Value);
             return;
         }
-        Rectangle full;
+        Rectangle area;
         // Selected stays Rectangle.Empty when the user presses Escape, right-clicks or switches
         // away, so the size check below ends those runs.
-        using (var overlay = new Overlay()) { Application.Run(overlay); full = overlay.Selected; }
+        using (var overlay = new Overlay()) { Application.Run(overlay); area = overlay.Selected; }
         // Cancels and stray clicks end the program silently. For example, a 2x40 drag fails
         // because one side is under 3 pixels.
-        if (full.Width < 3 || full.Height < 3) return;
+        if (area.Width < 3 || area.Height < 3) return;
         // Without this pause the translucent dark overlay could still be on screen and would be
         // copied into the image.
         Thread.Sleep(80); // オーバーレイが消えるのを待つ
-        using (var bmp = new Bitmap(full.Width, full.Height, PixelFormat.Format32bppArgb))
+        using (var bmp = new Bitmap(area.Width, area.Height, PixelFormat.Format32bppArgb))
         {
             using (var g = Graphics.FromImage(bmp))
-                g.CopyFromScreen(full.Location, Point.Empty, full.Size, CopyPixelOperation.SourceCopy);
+                g.CopyFromScreen(area.Location, Point.Empty, area.Size, CopyPixelOperation.SourceCopy);
             // The result is non-null only when the upload succeeded and the user picked edit on
             // the final notice.
             string url = Publish(cfg, bmp); // 保存して、送って、リンクを作る
@@ -119,26 +119,26 @@ internal static class Program
             // rewritten, even if the exe has moved.
             string lnk = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "Ixlaro の設定.lnk");
             if (File.Exists(lnk)) return;
-            string exe = System.Windows.Forms.Application.ExecutablePath;
-            // Microsoft.WshRunimeには依存しない
+            string exe = Application.ExecutablePath;
+            // IWshRuntimeLibrary には依存しない
             Type shl = Type.GetTypeFromProgID("WScript.Shell");
-            object o = Activator.CreateInstance(shl);
-            object sc = shl.InvokeMember("CreateShortcut", System.Reflection.BindingFlags.InvokeMethod, null, o, new object[] { lnk });
+            object shell = Activator.CreateInstance(shl);
+            object sc = shl.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { lnk });
             Type t = sc.GetType();
-            t.InvokeMember("TargetPath", System.Reflection.BindingFlags.SetProperty, null, sc, new object[] { exe });
+            t.InvokeMember("TargetPath", BindingFlags.SetProperty, null, sc, new object[] { exe });
             // The shortcut starts this same exe with --settings, which Main routes to
             // SettingsForm.
-            t.InvokeMember("Arguments", System.Reflection.BindingFlags.SetProperty, null, sc, new object[] { "--settings" });
-            t.InvokeMember("WorkingDirectory", System.Reflection.BindingFlags.SetProperty, null, sc, new object[] { Path.GetDirectoryName(exe) });
-            t.InvokeMember("Description", System.Reflection.BindingFlags.SetProperty, null, sc, new object[] { "パソコンにも保存するか、などの設定" });
+            t.InvokeMember("Arguments", BindingFlags.SetProperty, null, sc, new object[] { "--settings" });
+            t.InvokeMember("WorkingDirectory", BindingFlags.SetProperty, null, sc, new object[] { Path.GetDirectoryName(exe) });
+            t.InvokeMember("Description", BindingFlags.SetProperty, null, sc, new object[] { "パソコンにも保存するか、などの設定" });
             // ",0" selects the first icon embedded in the exe.
-            t.InvokeMember("IconLocation", System.Reflection.BindingFlags.SetProperty, null, sc, new object[] { exe + ",0" });
-            t.InvokeMember("Save", System.Reflection.BindingFlags.InvokeMethod, null, sc, null);
+            t.InvokeMember("IconLocation", BindingFlags.SetProperty, null, sc, new object[] { exe + ",0" });
+            t.InvokeMember("Save", BindingFlags.InvokeMethod, null, sc, null);
         }
         catch { }
     }
 
-    // ブラウザで編集画面を開く。置き場に渡した見貫札を付けると、ログインせずに開く
+    // ブラウザで編集画面を開く。置き場に渡した札を付けると、ログインせずに開く
     private static void OpenBrowserEditor(Config cfg, string pageUrl) { OpenPage(cfg, pageUrl, true); }
     /// <summary>
     /// Only a URL made of the endpoint base, or the built-in fallback base, followed by exactly a
@@ -151,7 +151,7 @@ internal static class Program
         string baseUrl = cfg.Endpoint.TrimEnd('/') + "/";
         // A URL not under the configured endpoint is checked again against the built-in base, so
         // pages returned from that base still open when a custom endpoint is set.
-        if (!pageUrl.StartsWith(baseUrl, StringComparison.Ordinal)) baseUrl = "https://share.example/";
+        if (!pageUrl.StartsWith(baseUrl, StringComparison.Ordinal)) baseUrl = Config.DefaultEndpoint + "/";
         if (!pageUrl.StartsWith(baseUrl, StringComparison.Ordinal)
             || !Regex.IsMatch(pageUrl.Substring(baseUrl.Length), "^[0-9][A-Za-z0-9]{22}$")) return;
         var q = new StringBuilder();
@@ -173,7 +173,7 @@ internal static class Program
     {
         try
         {
-            string exe = System.Windows.Forms.Application.ExecutablePath;
+            string exe = Application.ExecutablePath;
             // Keys under HKCU\Software\Classes need no administrator rights. They are rewritten on
             // every successful upload, so the command follows the exe if it has moved.
             using (RegistryKey k = Registry.CurrentUser.CreateSubKey(@"Software\Classes\ixlaro"))
