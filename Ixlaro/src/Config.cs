@@ -11,7 +11,7 @@ using System.Text.RegularExpressions;
 // config.jsonの読み書き。置く場所は、exeと同じ場所(持ち歩き用)か、無ければ %APPDATA%\Ixlaro。
 internal class Config
 {
-    public string Endpoint = "https://share.example"; // 通常利用では変えない
+    public string Endpoint = DefaultEndpoint; // 通常利用では変えない
     public bool OpenBrowser = true; // 共有のあと、届け先のページをブラウザで開く
     public bool SaveLocal = true;   // 撮った画像をピクチャ\Screenshotsにも残す
     public string Key;              // 持ち主の鍵(secretのみ。パスワードは絶対に入れない)

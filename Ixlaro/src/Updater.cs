@@ -60,8 +60,8 @@ internal static class Updater
         try { if (File.Exists(OldPath)) File.Delete(OldPath); } catch { }
         try
         {
-            string wk = Path.Combine(Path.GetDirectoryName(ExePath), "Ixlaro.new.exe");
-            if (File.Exists(wk)) File.Delete(wk);
+            string work = Path.Combine(Path.GetDirectoryName(ExePath), "Ixlaro.new.exe");
+            if (File.Exists(work)) File.Delete(work);
         }
         catch { }
     }
@@ -109,23 +109,22 @@ internal static class Updater
     {
         try
         {
-            const string OldBase = Config.OldEndpoint;
             // Trailing slashes and letter case are ignored, so an old address saved with a
             // trailing slash still matches; any other endpoint leaves the config untouched.
-            if (!string.Equals(cfg.Endpoint.TrimEnd('/'), OldBase, StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(cfg.Endpoint.TrimEnd('/'), Config.OldEndpoint, StringComparison.OrdinalIgnoreCase))
                 return false;   // 旧置き場を見ていなければ動かさない
 
-            System.Net.ServicePointManager.SecurityProtocol =
-                SecurityProtocolType.Tls12 | (SecurityProtocolType)12288;   // TLS 1.2 と TLS 1.3
+            ServicePointManager.SecurityProtocol =
+                SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;   // TLS 1.2 と TLS 1.3
             // The new address must serve a manifest within MaxInfoBytes before it is saved, so a
             // target that is not ready keeps the old endpoint and the move is tried again another
             // day.
-            string word = Encoding.UTF8.GetString(GetBytes(
+            string json = Encoding.UTF8.GetString(GetBytes(
                 target.TrimEnd('/') + "/download/version.json", 10000, MaxInfoBytes));
             // Only the shape of the version and sha256 fields is checked here; the signature is
             // checked later by Check.
-            if (!Regex.IsMatch(word, "\"version\"\\s*:\\s*\"\\d+\\.\\d+\\.\\d+\\.\\d+\"")
-                || !Regex.IsMatch(word, "\"sha256\"\\s*:\\s*\"[0-9a-f]{64}\""))
+            if (!Regex.IsMatch(json, "\"version\"\\s*:\\s*\"\\d+\\.\\d+\\.\\d+\\.\\d+\"")
+                || !Regex.IsMatch(json, "\"sha256\"\\s*:\\s*\"[0-9a-f]{64}\""))
                 return false;   // 書かれた仕方で届くのを待つ
             cfg.Endpoint = target.TrimEnd('/');
             cfg.Save();
@@ -146,8 +145,8 @@ internal static class Updater
     {
         // This is set again here because Check can also be called directly, without MoveEndpoint
         // running first.
-        System.Net.ServicePointManager.SecurityProtocol =
-            SecurityProtocolType.Tls12 | (SecurityProtocolType)12288;   // TLS 1.2 と TLS 1.3
+        ServicePointManager.SecurityProtocol =
+            SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;   // TLS 1.2 と TLS 1.3
         string baseUrl = cfg.Endpoint.TrimEnd('/');
         // A plain-http endpoint is accepted only for the local loopback address with an explicit
         // port; anything else returns false before any request is made.

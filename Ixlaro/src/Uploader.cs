@@ -32,7 +32,7 @@ internal static class Uploader
     public static string AppToken(Config cfg, string code, string verifier)
     {
         // The protocol flags are set for the whole process, again on every request.
-        ServicePointManager.SecurityProtocol = (SecurityProtocolType)(0x3000 | 0xC00); // TLS1.2/1.3
+        ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13; // TLS1.2/1.3
         var req = (HttpWebRequest)WebRequest.Create(cfg.Endpoint.TrimEnd('/') + "/auth/app/token");
         req.Method = "POST";
         req.ContentType = "application/json";
@@ -53,7 +53,7 @@ internal static class Uploader
 
     private static string Post(Config cfg, string path, byte[] data, string type)
     {
-        ServicePointManager.SecurityProtocol = (SecurityProtocolType)(0x3000 | 0xC00);
+        ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
         var req = (HttpWebRequest)WebRequest.Create(cfg.Endpoint.TrimEnd('/') + path);
         req.Method = "POST";
         req.ContentType = type;
@@ -90,7 +90,7 @@ internal static class Uploader
 
     public static string Upload(Config cfg, byte[] png)
     {
-        ServicePointManager.SecurityProtocol = (SecurityProtocolType)(0x3000 | 0xC00); // TLS1.2/1.3
+        ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13; // TLS1.2/1.3
         var req = (HttpWebRequest)WebRequest.Create(cfg.Endpoint.TrimEnd('/') + "/upload");
         req.Method = "POST";
         req.ContentType = "image/png";
